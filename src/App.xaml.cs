@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GamingDnsChanger;
+
+public partial class App : Application
+{
+}
