@@ -102,7 +102,7 @@ public class TextsTests
         var used = Regex.Matches(window, @"T\(([^()]*)\)").SelectMany(m => Regex.Matches(m.Groups[1].Value, "\"([a-z_]+)\""))
             .Select(m => m.Groups[1].Value).ToHashSet();
         Assert.Equal(60, used.Count);
-        foreach (var (code, texts) in Texts.Strings)
+        foreach (var texts in Texts.Strings.Values)
         {
             Assert.Equal(used.Order(), texts.Keys.Order());
             foreach (var text in texts.Values) string.Format(text, "x");
