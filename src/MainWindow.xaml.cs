@@ -188,7 +188,7 @@ namespace GamingDnsChanger
             _ => true
         };
 
-        ///            اعمال زبان و جهت
+        // ---------- اعمال زبان و جهت ----------
         private void ApplyLanguage()
         {
             bool rtl = Texts.IsRtl;
@@ -273,7 +273,7 @@ namespace GamingDnsChanger
         }
 
 
-        ///            کارهای پنجره: کوچک‌کردن، بزرگ‌کردن، بستن
+        // ---------- کارهای پنجره: کوچک‌کردن، بزرگ‌کردن، بستن ----------
         private void MinBtn_Click(object sender, RoutedEventArgs e)
         {
             WindowState = WindowState.Minimized;
@@ -714,7 +714,7 @@ namespace GamingDnsChanger
         }
 
 
-        ///            کنترل دکمه‌ها
+        // ---------- کنترل دکمه‌ها ----------
         private void SetBusy(bool busy) { _busy = busy; UpdateButtons(); }
 
         private bool MainInputValid()
@@ -743,7 +743,7 @@ namespace GamingDnsChanger
         }
 
 
-        ///            رندر لیست و وضعیت
+        // ---------- رندر لیست و وضعیت ----------
         private void UpdateStatus()
         {
             bool on = !_isAuto;
@@ -944,7 +944,7 @@ namespace GamingDnsChanger
         }
 
 
-        ///            لاگ
+        // ---------- لاگ ----------
         private void Log(string message, LogKind kind = LogKind.Info)
         {
             var line = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 1, 0, 1) };
