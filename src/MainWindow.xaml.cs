@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -768,7 +769,7 @@ namespace GamingDnsChanger
                 {
                     Text = T("empty"),
                     Foreground = MutedBrush,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                    HorizontalAlignment = HorizontalAlignment.Center,
                     Margin = new Thickness(0, 24, 0, 0)
                 });
             }
@@ -795,12 +796,12 @@ namespace GamingDnsChanger
                 radio.Child = new Ellipse
                 {
                     Width = 6, Height = 6, Fill = circleColor,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                    HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center
                 };
             }
 
-            var nameRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var nameRow = new StackPanel { Orientation = Orientation.Horizontal };
             nameRow.Children.Add(new TextBlock { Text = d.Name, FontWeight = FontWeights.Bold, FontSize = 13, Foreground = TextBrush, VerticalAlignment = VerticalAlignment.Center });
             if (d.Id == fastestId)
                 nameRow.Children.Add(MakeTag(T("tag_fastest"), WhiteBrush, BlackBrush));
@@ -846,7 +847,7 @@ namespace GamingDnsChanger
                 FontWeight = FontWeights.Bold,
                 Foreground = ping != null ? PingColor(ping.Value) : MutedBrush,
                 MinWidth = 62,
-                TextAlignment = System.Windows.TextAlignment.Center,
+                TextAlignment = TextAlignment.Center,
                 FlowDirection = FlowDirection.LeftToRight,
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -865,7 +866,7 @@ namespace GamingDnsChanger
 
             if (d.IsCustom)
             {
-                var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
+                var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
                 actions.Children.Add(MakeMini("✎", T("edit_tip"), () => OpenEditor(d)));
                 actions.Children.Add(MakeMini("✕", T("delete_tip"), () => DeleteCustom(d)));
                 Grid.SetColumn(actions, 3);
@@ -880,7 +881,7 @@ namespace GamingDnsChanger
                 CornerRadius = new CornerRadius(11),
                 Padding = new Thickness(11, 10, 11, 10),
                 Margin = new Thickness(0, 0, 0, 7),
-                Cursor = System.Windows.Input.Cursors.Hand
+                Cursor = Cursors.Hand
             };
             item.Child = row;
             item.MouseLeftButtonUp += (s, e) =>
@@ -919,7 +920,7 @@ namespace GamingDnsChanger
                 Background = Brushes.Transparent,
                 Foreground = MutedBrush,
                 BorderThickness = new Thickness(0),
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 FontSize = 12
             };
             button.Click += (s, e) => onClick();
@@ -959,7 +960,7 @@ namespace GamingDnsChanger
         private static TextBox[] CreateIpRow(Border host)
         {
             var boxes = new TextBox[4];
-            var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, FlowDirection = FlowDirection.LeftToRight };
+            var panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, FlowDirection = FlowDirection.LeftToRight };
             for (int i = 0; i < 4; i++)
             {
                 if (i > 0)
@@ -970,7 +971,7 @@ namespace GamingDnsChanger
                 {
                     Width = 44,
                     MaxLength = 3,
-                    TextAlignment = System.Windows.TextAlignment.Center,
+                    TextAlignment = TextAlignment.Center,
                     Background = Brushes.Transparent,
                     BorderThickness = new Thickness(0),
                     Foreground = WhiteBrush,
@@ -997,7 +998,7 @@ namespace GamingDnsChanger
             var parts = boxes.Select(b => (b.Text ?? "").Trim()).ToArray();
             if (parts.Any(p => p.Length == 0)) return null;
             string ip = string.Join(".", parts);
-            return IPAddress.TryParse(ip, out var addr) && addr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? ip : null;
+            return IPAddress.TryParse(ip, out var addr) && addr.AddressFamily == AddressFamily.InterNetwork ? ip : null;
         }
     }
 }
